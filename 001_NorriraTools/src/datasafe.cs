@@ -104,7 +104,7 @@ namespace Norrira.Tools
         {
             // 512 random bytes give a 684-character Base64 key.
             var b = new byte[512];
-            RandomNumberGenerator.Fill(b);
+            RandomNumberGenerator.Create().GetBytes(b);
             return Convert.ToBase64String(b);
         }
 

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Globalization;
 using System.Diagnostics;
-using System.IO.Enumeration;
+using System.Text.RegularExpressions;
 
 namespace Norrira.Tools
 {
@@ -79,8 +79,8 @@ namespace Norrira.Tools
 
         public bool IsEqualWithWildcard(string fullValue, string wildcardValue)
         {
-            // Wildcards use * and ? and ignore case; the pattern comes first in the call.
-            return FileSystemName.MatchesSimpleExpression(wildcardValue, fullValue, true);
+            // Wildcards use * and ? and ignore case; the pattern must match the whole value.
+            return Regex.IsMatch(fullValue, "^" + Regex.Escape(wildcardValue).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         public string GetVersion()

@@ -64,5 +64,5 @@ public static class MailboxFolderScope
     private static string Normalize(string? value) => (value ?? "").Trim().ToLowerInvariant();
 
     private static string ToSha256(string value)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
+        => BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "").ToLowerInvariant();
 }

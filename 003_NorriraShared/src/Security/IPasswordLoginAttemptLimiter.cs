@@ -111,7 +111,7 @@ public static class PasswordLoginAttemptPolicy
         var pendingSeparator = false;
         foreach (var character in (value ?? "").Trim().ToUpperInvariant())
         {
-            if (char.IsAsciiLetterOrDigit(character))
+            if ((character >= 'A' && character <= 'Z') || (character >= 'a' && character <= 'z') || (character >= '0' && character <= '9'))
             {
                 if (pendingSeparator && normalized.Length > 0)
                     normalized.Append('-');
@@ -134,5 +134,5 @@ public static class PasswordLoginAttemptPolicy
     /// Uppercase hex, unlike the lowercase hashes used for mailbox scopes.
     /// </summary>
     private static string Hash(string value)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
+        => BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "");
 }
