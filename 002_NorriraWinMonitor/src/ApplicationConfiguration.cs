@@ -9,6 +9,6 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // net48 has no Application.SetHighDpiMode; there the DPI mode is set in the app manifest.
     }
 }

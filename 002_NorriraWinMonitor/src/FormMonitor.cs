@@ -683,11 +683,11 @@ namespace Norrira.Win.Monitor
                 return uri.GetLeftPart(UriPartial.Path);
             }
 
-            string[] parts = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
             List<string> redacted = new List<string>();
             foreach (string part in parts)
             {
-                int separatorIndex = part.IndexOf('=', StringComparison.Ordinal);
+                int separatorIndex = part.IndexOf('=');
                 string rawKey = separatorIndex >= 0 ? part.Substring(0, separatorIndex) : part;
                 string rawValue = separatorIndex >= 0 ? part.Substring(separatorIndex + 1) : "";
                 string key = Uri.UnescapeDataString(rawKey);
@@ -712,9 +712,9 @@ namespace Norrira.Win.Monitor
             // WebView2 reports an invalid instance only through InvalidOperationException, so it
             // is recognised by its message text. Other InvalidOperationExceptions go to the
             // general handlers.
-            return ex.Message.Contains("CoreWebView2", StringComparison.OrdinalIgnoreCase)
-                && (ex.Message.Contains("browser process crashed", StringComparison.OrdinalIgnoreCase)
-                    || ex.Message.Contains("no longer valid", StringComparison.OrdinalIgnoreCase));
+            return ex.Message.IndexOf("CoreWebView2", StringComparison.OrdinalIgnoreCase) >= 0
+                && (ex.Message.IndexOf("browser process crashed", StringComparison.OrdinalIgnoreCase) >= 0
+                    || ex.Message.IndexOf("no longer valid", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         private void AttachWebViewHandlers()
@@ -1067,10 +1067,10 @@ namespace Norrira.Win.Monitor
             if (string.IsNullOrWhiteSpace(requestUri))
                 return false;
 
-            return requestUri.Contains("/queue-lite", StringComparison.OrdinalIgnoreCase)
-                || requestUri.Contains("/_framework/", StringComparison.OrdinalIgnoreCase)
-                || requestUri.Contains(".styles.css", StringComparison.OrdinalIgnoreCase)
-                || requestUri.Contains("blazor", StringComparison.OrdinalIgnoreCase);
+            return requestUri.IndexOf("/queue-lite", StringComparison.OrdinalIgnoreCase) >= 0
+                || requestUri.IndexOf("/_framework/", StringComparison.OrdinalIgnoreCase) >= 0
+                || requestUri.IndexOf(".styles.css", StringComparison.OrdinalIgnoreCase) >= 0
+                || requestUri.IndexOf("blazor", StringComparison.OrdinalIgnoreCase) >= 0;
         }
         private async void WebView_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
         {

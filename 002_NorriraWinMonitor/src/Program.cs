@@ -46,8 +46,8 @@ internal static class Program
             // stream is open, and that maps to false below.
             _singleUserInstanceLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             _singleUserInstanceLock.SetLength(0);
-            using var writer = new StreamWriter(_singleUserInstanceLock, leaveOpen: true);
-            writer.WriteLine(Environment.ProcessId);
+            using var writer = new StreamWriter(_singleUserInstanceLock, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true);
+            writer.WriteLine(System.Diagnostics.Process.GetCurrentProcess().Id);
             writer.WriteLine($"{Environment.UserDomainName}\\{Environment.UserName}");
             writer.Flush();
             _singleUserInstanceLock.Position = 0;

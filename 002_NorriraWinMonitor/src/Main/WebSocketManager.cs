@@ -197,7 +197,7 @@ public class WebSocketManager
     {
         var builder = new UriBuilder(uri) { Query = "" };
         var values = new List<string>();
-        foreach (var pair in uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var pair in uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var separator = pair.IndexOf('=');
             var key = separator >= 0 ? pair[..separator] : pair;
