@@ -20,7 +20,6 @@ public class WebView2 : Control, ISupportInitialize
 {
     private readonly TextBox _page = new()
     {
-        Dock = DockStyle.Fill,
         Multiline = true,
         ReadOnly = true,
         ScrollBars = ScrollBars.Vertical,
@@ -56,6 +55,16 @@ public class WebView2 : Control, ISupportInitialize
     {
         CoreWebView2 ??= new CoreWebView2(this);
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The page fills the control; set here, since Mono does not lay out a docked child when the
+    /// control is sized before it has a parent.
+    /// </summary>
+    protected override void OnSizeChanged(EventArgs e)
+    {
+        base.OnSizeChanged(e);
+        _page.Size = ClientSize;
     }
 
     public void Reload()
