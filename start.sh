@@ -25,6 +25,7 @@ ini_default() {
 }
 ini_default Config WebApiUrl "$base/norriraapi/Norrira/Api/v1/"
 ini_default Config WebSiteUrl "$base/norriraqueue/queue-lite/"
+ini_default Config MonitorReleaseUrl "$base/NorriraWeb/download/monitor-release"
 ini_default User_Installer WebSocketUrl "ws://127.0.0.1:$port/ws/monitor"
 ini_default User_Installer WebSocketSecret stub-secret
 

@@ -39,7 +39,7 @@ public class ConnectionTests
 
         Assert.Equal("", manager.ApiManager.GetToken());
         Assert.False(manager.ApiManager.IsServiceOk());
-        Assert.Contains("[####] ApiManager.GetToken: HTTP 401", MonitorIni.Log(manager));
+        Assert.Contains("[####] ApiManager.GetToken: HTTP 401", MonitorIni.Log());
     }
 
     [Fact]

@@ -19,9 +19,11 @@ internal static class MonitorIni
     /// </summary>
     public static Manager Start(string iniText)
     {
-        File.WriteAllText(FilePath, iniText.Replace("{user}", UserSection));
+        Write(iniText);
         return new Manager();
     }
+
+    public static void Write(string iniText) => File.WriteAllText(FilePath, iniText.Replace("{user}", UserSection));
 
     public static string Read(string section, string key)
     {
@@ -29,5 +31,5 @@ internal static class MonitorIni
         return config.IniRead(section, key, "");
     }
 
-    public static string Log(Manager manager) => File.ReadAllText(manager.LogManager.CurrentLogFile);
+    public static string Log() => File.ReadAllText(new LogManager().CurrentLogFile);
 }

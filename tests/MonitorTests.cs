@@ -62,7 +62,7 @@ public class MonitorTests
         var manager = MonitorIni.Start("[{user}]\r\nClientId=c\r\nUserName=anna\r\nPassword=$crypt$dGVzdA==\r\n");
 
         Assert.Equal("", manager.MyConfig.Password);
-        Assert.Contains("Password: verschlüsselter Wert kann für Windows-Benutzer", MonitorIni.Log(manager));
+        Assert.Contains("Password: verschlüsselter Wert kann für Windows-Benutzer", MonitorIni.Log());
         Assert.Equal("$crypt$dGVzdA==", MonitorIni.Read(MonitorIni.UserSection, "Password"));
     }
 

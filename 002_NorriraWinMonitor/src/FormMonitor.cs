@@ -36,7 +36,6 @@ namespace Norrira.Win.Monitor
         private static readonly System.Drawing.Size MinimumMonitorClientSize = new System.Drawing.Size(980, 560);
         private const int MaxReconnectDelaySeconds = 60;
         private const string QueueUiVersion = "20260618-theme-v2";
-        private const string MonitorReleaseMetadataUrl = "https://norrira.example/NorriraWeb/download/monitor-release";
         private const string MonitorInstallerDownloadUrl = "https://norrira.example/NorriraWeb/download/monitor";
         private const string AutostartRegistryPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         private const string AutostartRegistryValueName = "Norrira";
@@ -1235,9 +1234,33 @@ namespace Norrira.Win.Monitor
                 _manager!.LogManager.WriteError("Update-Prüfung fehlgeschlagen: " + _manager!.LogManager.GetErrorMessage(ex));
                 if (showUpToDateMessage)
                 {
-                    MessageBox.Show("Update-Prüfung fehlgeschlagen. Details stehen im Monitor-Log.", "Norrira Monitor Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    ShowUpdateFailureDialog();
                 }
             }
+        }
+
+        /// <summary>
+        /// Offers the log file, or the logs folder while the file does not exist yet, and the
+        /// installer download, each handed to the shell.
+        /// </summary>
+        private void ShowUpdateFailureDialog()
+        {
+            string logFile = _manager!.LogManager.CurrentLogFile ?? "";
+            string logFolder = Path.GetDirectoryName(logFile) ?? "";
+            bool isLogFile = File.Exists(logFile);
+            using UpdateFailureDialog dialog = new UpdateFailureDialog(
+                isLogFile ? logFile : logFolder,
+                isLogFile,
+                isLogFile || Directory.Exists(logFolder),
+                () =>
+                {
+                    if (isLogFile)
+                        _manager!.LogManager.OpenLog();
+                    else
+                        Process.Start(new ProcessStartInfo { FileName = logFolder, UseShellExecute = true });
+                },
+                () => Process.Start(new ProcessStartInfo { FileName = Updates.MonitorUpdateBrowserHelp.Resolve(null, MonitorInstallerDownloadUrl).ToString(), UseShellExecute = true }));
+            dialog.ShowDialog(this);
         }
 
         /// <summary>
@@ -1267,12 +1290,12 @@ namespace Norrira.Win.Monitor
             return version;
         }
 
-        private static async Task<MonitorReleaseInfo?> LoadMonitorReleaseInfoAsync()
+        private async Task<MonitorReleaseInfo?> LoadMonitorReleaseInfoAsync()
         {
             using HttpClient client = new HttpClient();
-            using HttpResponseMessage response = await client.GetAsync(MonitorReleaseMetadataUrl);
-            // A non-success status throws. The caller catches the exception and only shows a
-            // message for a manual check.
+            using HttpResponseMessage response = await client.GetAsync(_manager!.MyConfig.MonitorReleaseUrl);
+            // A non-success status throws. The caller catches the exception and shows the failure
+            // dialog only for a manual check.
             response.EnsureSuccessStatusCode();
             JsonNode? node = JsonNode.Parse(await response.Content.ReadAsStringAsync());
             if (node == null)

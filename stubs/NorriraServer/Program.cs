@@ -8,6 +8,8 @@
  *   GET  /norriraqueue/queue-lite?token=…           the queue page, or 302 to /norriraweb/login
  *   WS   /ws/monitor?clientId=…&user=…&secret=…     sends {"type":"wake"} when an item is due
  *   POST /stub/items (title=…)                      the stand-in's own way to make a queue item due
+ *   GET  /NorriraWeb/download/monitor-release       {"version": …, "downloadUrl": …/monitor}
+ *   GET  /NorriraWeb/download/monitor               the download: a small text file, no installer
  * Tokens are HS256 JWTs signed with a random key of this run, so a restart makes old tokens invalid.
  * Options: --User, --Password, --ClientId, --WebSocketSecret, --TokenMinutes, --ReleaseVersion.
  */
@@ -29,6 +31,7 @@ var accountPassword = app.Configuration["Password"] ?? "demo";
 var accountClientId = app.Configuration["ClientId"] ?? "monitor-1";
 var webSocketSecret = app.Configuration["WebSocketSecret"] ?? "stub-secret";
 var tokenMinutes = int.Parse(app.Configuration["TokenMinutes"] ?? "60");
+var releaseVersion = app.Configuration["ReleaseVersion"] ?? "1.0.0";
 
 var signingKey = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32));
 var tokenHandler = new JsonWebTokenHandler();
@@ -236,6 +239,12 @@ app.MapPost("/stub/items", async (HttpRequest request) =>
     app.Logger.LogInformation("Vorgang {Title} fällig: {Woken} WebSocket(s), {Notified} Webhook(s)", title, woken, notified);
     return Results.Ok(new { title, webSockets = woken, webhooks = notified });
 });
+
+app.MapGet("/NorriraWeb/download/monitor-release", (HttpRequest request) =>
+    Results.Json(new { version = releaseVersion, downloadUrl = $"{request.Scheme}://{request.Host}/NorriraWeb/download/monitor" }));
+
+app.MapGet("/NorriraWeb/download/monitor", () =>
+    Results.File(Encoding.UTF8.GetBytes($"Norrira Monitor {releaseVersion}: Download der Stand-in, kein Installationsprogramm.\n"), "application/octet-stream", $"Norrira-Monitor-{releaseVersion}.txt"));
 
 app.Run();
 

@@ -21,6 +21,7 @@ public class WebView2 : Control, ISupportInitialize
     private readonly TextBox _page = new()
     {
         Multiline = true,
+        Dock = DockStyle.Fill,
         ReadOnly = true,
         ScrollBars = ScrollBars.Vertical,
         BorderStyle = BorderStyle.None
@@ -58,8 +59,8 @@ public class WebView2 : Control, ISupportInitialize
     }
 
     /// <summary>
-    /// The page fills the control; set here, since Mono does not lay out a docked child when the
-    /// control is sized before it has a parent.
+    /// The page fills the control; its size is also set here, since Mono does not lay out the
+    /// docked page when the control is sized before it has a parent.
     /// </summary>
     protected override void OnSizeChanged(EventArgs e)
     {

@@ -28,6 +28,7 @@ namespace Norrira.Win.Monitor.Main
         public string? ClientId { get; set; }
         public string? WebSiteUrl { get; set; }
         public string? WebApiUrl { get; set; }
+        public string? MonitorReleaseUrl { get; set; }
         public string? UserName { get; set; }
         public string? Password { get; set; }
         public string AddOnName { get; set; } = "Norrira";
@@ -72,6 +73,7 @@ namespace Norrira.Win.Monitor.Main
             // the values below come from the user's own section.
             WebApiUrl = _config.IniRead("Config", "WebApiUrl", "https://norrira.example/norriraapi/Norrira/Api/v1/");
             WebSiteUrl = _config.IniRead("Config", "WebSiteUrl", "https://norrira.example/norriraqueue/queue-lite/");
+            MonitorReleaseUrl = _config.IniRead("Config", "MonitorReleaseUrl", "https://norrira.example/NorriraWeb/download/monitor-release");
 
             ClientId = _config.IniRead(UserSection, "ClientId", "");
             UserName = _config.IniRead(UserSection, "UserName", "");
