@@ -52,10 +52,13 @@ public class WebView2 : Control, ISupportInitialize
     /// </summary>
     public CoreWebView2? CoreWebView2 { get; private set; }
 
-    public Task EnsureCoreWebView2Async()
+    /// <summary>
+    /// Completes later, as the real control does, so that its caller goes on after the form is shown.
+    /// </summary>
+    public async Task EnsureCoreWebView2Async()
     {
+        await Task.Yield();
         CoreWebView2 ??= new CoreWebView2(this);
-        return Task.CompletedTask;
     }
 
     /// <summary>
