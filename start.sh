@@ -17,7 +17,7 @@ ini_default() {
   awk -v section="[$1]" -v key="$2" -v value="$3" '
     { line[NR] = $0; text = $0; sub(/\r$/, "", text)
       if (text ~ /^\[.*\]$/) inside = (text == section)
-      if (inside && text == section) at = NR
+      if (text == section) at = NR
       if (inside && index(text, key "=") == 1) found = 1 }
     END { for (i = 1; i <= NR; i++) { print line[i]; if (!found && i == at) print key "=" value }
           if (!found && !at) { print section; print key "=" value } }' "$ini" > "$ini.tmp"

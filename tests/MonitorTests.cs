@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Norrira.Win.Monitor;
+using Norrira.Win.Monitor.Main;
 using Xunit;
 
 namespace Norrira.Tests;
@@ -10,6 +11,13 @@ namespace Norrira.Tests;
 public class MonitorTests
 {
     private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
+
+    private static void AssertStoredPassword(Manager manager, string password)
+    {
+        var stored = MonitorIni.Read(MonitorIni.UserSection, "Password");
+        Assert.StartsWith("$crypt$", stored);
+        Assert.Equal(password, manager.EncodeDecode.GetDecryptValue(stored));
+    }
 
     [Fact]
     public void LoginOkStoresCredentialsWithEncryptedPassword()
@@ -25,9 +33,7 @@ public class MonitorTests
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Equal("monitor-1", MonitorIni.Read(MonitorIni.UserSection, "ClientId"));
         Assert.Equal("anna", MonitorIni.Read(MonitorIni.UserSection, "UserName"));
-        var stored = MonitorIni.Read(MonitorIni.UserSection, "Password");
-        Assert.StartsWith("$crypt$", stored);
-        Assert.Equal("geheim", manager.EncodeDecode.GetDecryptValue(stored));
+        AssertStoredPassword(manager, "geheim");
     }
 
     [Fact]
@@ -51,9 +57,7 @@ public class MonitorTests
         var manager = MonitorIni.Start("[{user}]\r\nClientId=c\r\nUserName=anna\r\nPassword=geheim\r\n");
 
         Assert.Equal("geheim", manager.MyConfig.Password);
-        var stored = MonitorIni.Read(MonitorIni.UserSection, "Password");
-        Assert.StartsWith("$crypt$", stored);
-        Assert.Equal("geheim", manager.EncodeDecode.GetDecryptValue(stored));
+        AssertStoredPassword(manager, "geheim");
     }
 
     [Fact]

@@ -3,7 +3,7 @@
  * cannot be had here. It knows one account and serves only what the monitor calls:
  *   GET  /norriraapi/Norrira/Api/v1/authorize       Basic user:password and ClientId header → JWT
  *   GET  /norriraapi/Norrira/Api/v1/maximize        Bearer → true once per client after an item is due
- *   POST /norriraapi/Norrira/Api/v1/registerclient  Bearer → records the client
+ *   POST /norriraapi/Norrira/Api/v1/registerclient  Bearer → logs the client
  *   POST /norriraapi/Norrira/Api/v1/webhooks        {"address": …} → records a webhook address
  *   GET  /norriraqueue/queue-lite?token=…           the queue page, or 302 to /norriraweb/login
  *   WS   /ws/monitor?clientId=…&user=…&secret=…     sends {"type":"wake"} when an item is due
@@ -39,7 +39,6 @@ var gate = new object();
 var items = new List<string>();
 var dueCount = 0;
 var dueSeenByClient = new Dictionary<string, int>();
-var registeredClients = new ConcurrentDictionary<string, DateTime>();
 var webhookAddresses = new ConcurrentDictionary<string, DateTime>();
 var sockets = new ConcurrentDictionary<WebSocket, string>();
 var webhookClient = new HttpClient();
@@ -122,7 +121,6 @@ app.MapPost(Api + "/registerclient", async (HttpRequest request) =>
     var clientId = await ClientOf(BearerOf(request));
     if (clientId == null)
         return Results.Unauthorized();
-    registeredClients[clientId] = DateTime.Now;
     app.Logger.LogInformation("Client {ClientId} registriert", clientId);
     return Results.Ok();
 });
