@@ -22,33 +22,39 @@ public class MonitorTests
     [Fact]
     public void LoginOkStoresCredentialsWithEncryptedPassword()
     {
-        var manager = MonitorIni.Start("[Config]\r\n");
-        using var dialog = new FormLogin(manager);
-        dialog.Show();
-        Find<TextBox>(dialog, "clientIdTextBox").Text = "monitor-1";
-        Find<TextBox>(dialog, "userNameTextBox").Text = "anna";
-        Find<TextBox>(dialog, "passwordTextBox").Text = "geheim";
-        Find<Button>(dialog, "okButton").PerformClick();
+        FormsThread.Run(() =>
+        {
+            var manager = MonitorIni.Start("[Config]\r\n");
+            using var dialog = new FormLogin(manager);
+            dialog.Show();
+            Find<TextBox>(dialog, "clientIdTextBox").Text = "monitor-1";
+            Find<TextBox>(dialog, "userNameTextBox").Text = "anna";
+            Find<TextBox>(dialog, "passwordTextBox").Text = "geheim";
+            Find<Button>(dialog, "okButton").PerformClick();
 
-        Assert.Equal(DialogResult.OK, dialog.DialogResult);
-        Assert.Equal("monitor-1", MonitorIni.Read(MonitorIni.UserSection, "ClientId"));
-        Assert.Equal("anna", MonitorIni.Read(MonitorIni.UserSection, "UserName"));
-        AssertStoredPassword(manager, "geheim");
+            Assert.Equal(DialogResult.OK, dialog.DialogResult);
+            Assert.Equal("monitor-1", MonitorIni.Read(MonitorIni.UserSection, "ClientId"));
+            Assert.Equal("anna", MonitorIni.Read(MonitorIni.UserSection, "UserName"));
+            AssertStoredPassword(manager, "geheim");
+        });
     }
 
     [Fact]
     public void LoginCancelStoresNothing()
     {
-        var manager = MonitorIni.Start("[{user}]\r\nUserName=anna\r\n");
-        using var dialog = new FormLogin(manager);
-        dialog.Show();
-        Assert.Equal("anna", Find<TextBox>(dialog, "userNameTextBox").Text);
-        Find<TextBox>(dialog, "userNameTextBox").Text = "bernd";
-        Find<Button>(dialog, "cancelButton").PerformClick();
+        FormsThread.Run(() =>
+        {
+            var manager = MonitorIni.Start("[{user}]\r\nUserName=anna\r\n");
+            using var dialog = new FormLogin(manager);
+            dialog.Show();
+            Assert.Equal("anna", Find<TextBox>(dialog, "userNameTextBox").Text);
+            Find<TextBox>(dialog, "userNameTextBox").Text = "bernd";
+            Find<Button>(dialog, "cancelButton").PerformClick();
 
-        Assert.Equal(DialogResult.Cancel, dialog.DialogResult);
-        Assert.Equal("anna", MonitorIni.Read(MonitorIni.UserSection, "UserName"));
-        Assert.Equal("", MonitorIni.Read(MonitorIni.UserSection, "ClientId"));
+            Assert.Equal(DialogResult.Cancel, dialog.DialogResult);
+            Assert.Equal("anna", MonitorIni.Read(MonitorIni.UserSection, "UserName"));
+            Assert.Equal("", MonitorIni.Read(MonitorIni.UserSection, "ClientId"));
+        });
     }
 
     [Fact]

@@ -45,37 +45,43 @@ public class UpdateTests
     [Fact]
     public void ACheckAgainstANewerReleaseOffersItsDownload()
     {
-        using var server = new LocalServer(path => (200, "{\"version\":\"9.0.0\",\"downloadUrl\":\"http://127.0.0.1/dl\"}"));
-        MonitorIni.Write($"[Config]\r\nMonitorReleaseUrl={server.Url}NorriraWeb/download/monitor-release\r\n");
-        using var form = new FormMonitor();
+        FormsThread.Run(() =>
+        {
+            using var server = new LocalServer(path => (200, "{\"version\":\"9.0.0\",\"downloadUrl\":\"http://127.0.0.1/dl\"}"));
+            MonitorIni.Write($"[Config]\r\nMonitorReleaseUrl={server.Url}NorriraWeb/download/monitor-release\r\n");
+            using var form = new FormMonitor();
 
-        CheckForUpdates(form, manual: false);
-        Assert.Equal("/NorriraWeb/download/monitor-release", server.Requests.Single().Path);
-        Assert.Equal("http://127.0.0.1/dl", typeof(FormMonitor).GetField("_latestUpdateDownloadUrl", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
-        Assert.Contains("Update-Prüfung: installiert=1.0.0, verfügbar=9.0.0.", MonitorIni.Log());
+            CheckForUpdates(form, manual: false);
+            Assert.Equal("/NorriraWeb/download/monitor-release", server.Requests.Single().Path);
+            Assert.Equal("http://127.0.0.1/dl", typeof(FormMonitor).GetField("_latestUpdateDownloadUrl", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
+            Assert.Contains("Update-Prüfung: installiert=1.0.0, verfügbar=9.0.0.", MonitorIni.Log());
+        });
     }
 
     [Fact]
     public void AFailedCheckIsLoggedAndOnlyAManualOneShowsTheFailureDialog()
     {
-        MonitorIni.Write($"[Config]\r\nMonitorReleaseUrl=http://127.0.0.1:{LocalServer.FreePort()}/NorriraWeb/download/monitor-release\r\n");
-        using var form = new FormMonitor();
-        var shownPaths = new System.Collections.Generic.List<string>();
-        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
-        closer.Tick += (_, _) =>
+        FormsThread.Run(() =>
         {
-            foreach (var dialog in Application.OpenForms.OfType<UpdateFailureDialog>().ToList())
+            MonitorIni.Write($"[Config]\r\nMonitorReleaseUrl=http://127.0.0.1:{LocalServer.FreePort()}/NorriraWeb/download/monitor-release\r\n");
+            using var form = new FormMonitor();
+            var shownPaths = new System.Collections.Generic.List<string>();
+            using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (_, _) =>
             {
-                shownPaths.Add(dialog.Controls.Find("logPathTextBox", false)[0].Text);
-                dialog.Close();
-            }
-        };
-        closer.Start();
+                foreach (var dialog in Application.OpenForms.OfType<UpdateFailureDialog>().ToList())
+                {
+                    shownPaths.Add(dialog.Controls.Find("logPathTextBox", false)[0].Text);
+                    dialog.Close();
+                }
+            };
+            closer.Start();
 
-        CheckForUpdates(form, manual: false);
-        Assert.Empty(shownPaths);
-        Assert.Contains("[####] Update-Prüfung fehlgeschlagen", MonitorIni.Log());
-        CheckForUpdates(form, manual: true);
-        Assert.Equal(new[] { new LogManager().CurrentLogFile }, shownPaths);
+            CheckForUpdates(form, manual: false);
+            Assert.Empty(shownPaths);
+            Assert.Contains("[####] Update-Prüfung fehlgeschlagen", MonitorIni.Log());
+            CheckForUpdates(form, manual: true);
+            Assert.Equal(new[] { new LogManager().CurrentLogFile }, shownPaths);
+        });
     }
 }
