@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Norrira.Tools;
@@ -22,7 +23,7 @@ public class ToolsTests
     public void ConfigSaveAndReloadKeepsValuesCommentsAndSplitsAtFirstEquals()
     {
         var file = NewTempFile("a.ini");
-        File.WriteAllText(file, "; Kopf\r\n[Main]\r\n; Kommentar\r\nFormel=a=b=c\r\n");
+        File.WriteAllText(file, "; Kopf\r\n[Main]\r\n; Kommentar\r\nFormel=a=b=c\r\nAbstand = mit Leer\r\n");
         using (var config = new Config(file))
         {
             config.IniWrite("Main", "Name", "Wert");
@@ -35,6 +36,7 @@ public class ToolsTests
         using var reloaded = new Config(file);
         Assert.Equal("Wert", reloaded.IniRead("MAIN", "name", ""));
         Assert.Equal("a=b=c", reloaded.IniRead("main", "Formel", ""));
+        Assert.Equal("mit Leer", reloaded.IniRead("Main", "Abstand", ""));
         Assert.Equal("fehlt", reloaded.IniRead("Main", "Unbekannt", "fehlt"));
     }
 
@@ -78,6 +80,7 @@ public class ToolsTests
         first.Init(keyFile, DataSafeMode.CurrentUser);
 
         Assert.True(File.Exists(keyFile));
+        Assert.False(File.Exists(keyFile + "base"));
         Assert.NotEqual("", first.Key);
         Assert.NotEqual(first.Key, File.ReadAllText(keyFile));
         var second = new DataSafe(new byte[] { 1, 2, 3 });
@@ -155,5 +158,9 @@ public class ToolsTests
         Assert.Equal("x", tools.Nz(null, "x"));
         Assert.True(tools.IsEmpty("  "));
         Assert.False(tools.IsEmpty(0));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        Assert.Equal(2, tools.ConvertToNumber("2.5"));
+        CultureInfo.CurrentCulture = culture;
     }
 }

@@ -60,12 +60,10 @@ namespace Norrira.Tools
                 if (!keyNew.Exists)
                 {
                     var basePwFile = new FileInfo(keyNew.FullName + "base");
-                    var basePwFileCreated = false;
                     if (!basePwFile.Exists)
                     {
                         _unprotectedKey = GetRandomKey();
                         File.WriteAllText(basePwFile.FullName, _unprotectedKey);
-                        basePwFileCreated = true;
                         basePwFile.Refresh();
                     }
                     ;
@@ -74,14 +72,10 @@ namespace Norrira.Tools
                         _unprotectedKey = File.ReadAllText(basePwFile.FullName);
                         var protectedKey = GetProtectedData(_unprotectedKey);
                         File.WriteAllText(keyNew.FullName, protectedKey);
-                        // A pre-existing base file is overwritten with random data before deletion
-                        // so the plain key does not stay in its contents.
-                        if (basePwFileCreated == false)
-                        {
-                            File.WriteAllText(basePwFile.FullName, GetRandomKey());
-                            basePwFile.Delete();
-                        }
-                        ;
+                        // The base file, read or just generated, is overwritten with random data
+                        // before deletion so the plain key does not stay in its contents.
+                        File.WriteAllText(basePwFile.FullName, GetRandomKey());
+                        basePwFile.Delete();
                     }
                     ;
                 }

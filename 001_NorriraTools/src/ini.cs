@@ -68,8 +68,9 @@ namespace Norrira.Tools
                             else
                             {
                                 // Only the first "=" splits, so "a=b=c" gives key "a" and value
-                                // "b=c"; a duplicate key keeps the last value.
-                                section[l.Substring(0, idx)] = l.Substring(idx + 1);
+                                // "b=c"; spaces around the "=" are dropped, and a duplicate key
+                                // keeps the last value.
+                                section[l.Substring(0, idx).Trim()] = l.Substring(idx + 1).Trim();
                             }
                         }
                         ;
@@ -197,7 +198,7 @@ namespace Norrira.Tools
                 return [];
             }
             ;
-            return ini[section].Keys.ToArray();
+            return ini[section].Keys.Where(t => !t.StartsWith(";")).ToArray();
         }
 
         public string[] GetSections()

@@ -433,9 +433,9 @@ namespace Norrira.Tools
                 return 0;
             }
             ;
-            // Dots become commas, so the parse expects a comma as the decimal mark; under such a
-            // culture "2.5" becomes "2,5" and rounds to 2 with banker's rounding.
-            return (int)Math.Round(decimal.Parse(value.Replace(".", ","), NumberStyles.Number));
+            // Dots become commas and the parse takes the comma as the decimal mark, so "2.5"
+            // becomes "2,5" and rounds to 2 with banker's rounding.
+            return (int)Math.Round(decimal.Parse(value.Replace(".", ","), NumberStyles.Number, CultureInfo.GetCultureInfo("de-DE")));
         }
     }
 }
