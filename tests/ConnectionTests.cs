@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -108,7 +109,12 @@ public class ConnectionTests
         Assert.Equal("{\"address\":\"" + address + "\"}", register.Body);
 
         manager.WebHookManager.StartListening(address);
-        using var client = new HttpClient();
+        using (var dropped = new TcpClient("127.0.0.1", new Uri(address).Port))
+        {
+            var head = Encoding.ASCII.GetBytes("POST /notifications/ HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 100\r\n\r\n{\"type\"");
+            dropped.GetStream().Write(head, 0, head.Length);
+        }
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         var answer = await client.PostAsync(address, new StringContent("{\"type\":\"due\"}"));
         Assert.Equal("OK", await answer.Content.ReadAsStringAsync());
     }

@@ -1482,7 +1482,7 @@ namespace Norrira.Win.Monitor
 			try
 			{
 				// Autostart is stored per user under the Run key in HKEY_CURRENT_USER.
-				RegistryKey? key = Registry.CurrentUser.OpenSubKey(AutostartRegistryPath, true);
+				using RegistryKey? key = Registry.CurrentUser.OpenSubKey(AutostartRegistryPath, true);
 				if (key == null)
 				{
 					return;
@@ -1508,7 +1508,7 @@ namespace Norrira.Win.Monitor
 		{
 			try
 			{
-				RegistryKey? key = Registry.CurrentUser.OpenSubKey(AutostartRegistryPath, true);
+				using RegistryKey? key = Registry.CurrentUser.OpenSubKey(AutostartRegistryPath, true);
 				if (key == null)
 				{
 					return;

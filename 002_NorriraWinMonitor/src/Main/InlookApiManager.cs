@@ -58,6 +58,7 @@ namespace Norrira.Win.Monitor.Main
                     // client built here replaces the one from the constructor and supplies the
                     // base URL that resources are appended to.
                     _url = _manager.MyConfig.WebApiUrl;
+                    _restClient?.Dispose();
                     _restClient = new RestClient(_url);
 
                     var request = new RestRequest();

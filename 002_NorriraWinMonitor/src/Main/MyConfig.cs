@@ -100,9 +100,10 @@ namespace Norrira.Win.Monitor.Main
                 pwdCrypt = true;
             }
 
-            if (!string.IsNullOrWhiteSpace(WebSiteUrl) && !WebSiteUrl.EndsWith("/"))
+            // The slash goes at the end of the path, before a query the normalisation kept.
+            if (!string.IsNullOrWhiteSpace(WebSiteUrl) && !WebSiteUrl.Split('?')[0].EndsWith("/"))
             {
-                WebSiteUrl += "/";
+                WebSiteUrl = WebSiteUrl.Insert(WebSiteUrl.Split('?')[0].Length, "/");
                 _config.IniWrite("Config", "WebSiteUrl", WebSiteUrl);
                 pwdCrypt = true;
             }

@@ -55,16 +55,24 @@ namespace Norrira.Win.Monitor.Main
                 while (true)
                 {
                     var context = listener.GetContext();
-                    using (var reader = new StreamReader(context.Request.InputStream))
+                    try
                     {
-                        var message = reader.ReadToEnd();
-                        Console.WriteLine("Nachricht vom Server erhalten: " + message);
+                        using (var reader = new StreamReader(context.Request.InputStream))
+                        {
+                            var message = reader.ReadToEnd();
+                            Console.WriteLine("Nachricht vom Server erhalten: " + message);
 
-                        var response = context.Response;
-                        var responseString = "OK";
-                        var buffer = Encoding.UTF8.GetBytes(responseString);
-                        response.OutputStream.Write(buffer, 0, buffer.Length);
-                        response.Close();
+                            var response = context.Response;
+                            var responseString = "OK";
+                            var buffer = Encoding.UTF8.GetBytes(responseString);
+                            response.OutputStream.Write(buffer, 0, buffer.Length);
+                            response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A client that disconnects while its request is read or answered ends
+                        // only its own request, not the loop.
                     }
                 }
             });

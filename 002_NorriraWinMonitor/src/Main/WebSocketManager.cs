@@ -50,7 +50,8 @@ public class WebSocketManager
         _cts = new CancellationTokenSource();
         // The current token is captured here, so a later Start that creates a new source leaves
         // the old loop cancelled.
-        _worker = Task.Run(() => RunAsync(_cts.Token));
+        var cancellationToken = _cts.Token;
+        _worker = Task.Run(() => RunAsync(cancellationToken));
     }
 
     public void Stop()
@@ -76,6 +77,7 @@ public class WebSocketManager
         {
             try
             {
+                _socket?.Dispose();
                 _socket = new ClientWebSocket();
                 // Proxys wie ngrok können offene, scheinbar untätige WebSockets abbrechen.
                 // Der Client hält deshalb zusätzlich von selbst einen Heartbeat.
