@@ -19,9 +19,9 @@ namespace Norrira.Win.Monitor
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FormMonitor));
 			notifyIcon1 = new System.Windows.Forms.NotifyIcon(components);
 			contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(components);
-			toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
-			toolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
-			toolStripMenuItem3 = new System.Windows.Forms.ToolStripMenuItem();
+			toolStripMenuItemExit = new System.Windows.Forms.ToolStripMenuItem();
+			toolStripMenuItemLogin = new System.Windows.Forms.ToolStripMenuItem();
+			toolStripMenuItemAutostart = new System.Windows.Forms.ToolStripMenuItem();
 			webView21 = new Microsoft.Web.WebView2.WinForms.WebView2();
 			toolStripMenuItemReConnect = new System.Windows.Forms.ToolStripMenuItem();
 			toolStripMenuItemVersion = new System.Windows.Forms.ToolStripMenuItem();
@@ -40,7 +40,7 @@ namespace Norrira.Win.Monitor
 			// 
 			// contextMenuStrip1
 			// 
-			contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { toolStripMenuItemVersion, toolStripMenuItemCheckUpdates, toolStripMenuItem1, toolStripMenuItem2, toolStripMenuItemReConnect, toolStripMenuItem3 });
+			contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { toolStripMenuItemVersion, toolStripMenuItemCheckUpdates, toolStripMenuItemExit, toolStripMenuItemLogin, toolStripMenuItemReConnect, toolStripMenuItemAutostart });
 			contextMenuStrip1.Name = "contextMenuStrip1";
 			contextMenuStrip1.ShowCheckMargin = true;
 			contextMenuStrip1.Size = new System.Drawing.Size(255, 158);
@@ -60,27 +60,27 @@ namespace Norrira.Win.Monitor
 			toolStripMenuItemCheckUpdates.Text = "Nach Updates suchen";
 			toolStripMenuItemCheckUpdates.Click += toolStripMenuItemCheckUpdates_Click;
 			// 
-			// toolStripMenuItem1
+			// toolStripMenuItemExit
 			// 
-			toolStripMenuItem1.Name = "toolStripMenuItem1";
-			toolStripMenuItem1.Size = new System.Drawing.Size(254, 22);
-			toolStripMenuItem1.Text = "Norrira beenden";
-			toolStripMenuItem1.Click += toolStripMenuItem1_Click;
+			toolStripMenuItemExit.Name = "toolStripMenuItemExit";
+			toolStripMenuItemExit.Size = new System.Drawing.Size(254, 22);
+			toolStripMenuItemExit.Text = "Norrira beenden";
+			toolStripMenuItemExit.Click += toolStripMenuItemExit_Click;
 			// 
-			// toolStripMenuItem2
+			// toolStripMenuItemLogin
 			// 
-			toolStripMenuItem2.Name = "toolStripMenuItem2";
-			toolStripMenuItem2.Size = new System.Drawing.Size(254, 22);
-			toolStripMenuItem2.Text = "Anmeldung";
-			toolStripMenuItem2.Click += toolStripMenuItem2_Click;
+			toolStripMenuItemLogin.Name = "toolStripMenuItemLogin";
+			toolStripMenuItemLogin.Size = new System.Drawing.Size(254, 22);
+			toolStripMenuItemLogin.Text = "Anmeldung";
+			toolStripMenuItemLogin.Click += toolStripMenuItemLogin_Click;
 			// 
-			// toolStripMenuItem3
+			// toolStripMenuItemAutostart
 			// 
-			toolStripMenuItem3.CheckOnClick = true;
-			toolStripMenuItem3.Name = "toolStripMenuItem3";
-			toolStripMenuItem3.Size = new System.Drawing.Size(254, 22);
-			toolStripMenuItem3.Text = "Autostart bei der Anmeldung";
-			toolStripMenuItem3.CheckedChanged += toolStripMenuItem3_CheckedChanged;
+			toolStripMenuItemAutostart.CheckOnClick = true;
+			toolStripMenuItemAutostart.Name = "toolStripMenuItemAutostart";
+			toolStripMenuItemAutostart.Size = new System.Drawing.Size(254, 22);
+			toolStripMenuItemAutostart.Text = "Autostart bei der Anmeldung";
+			toolStripMenuItemAutostart.CheckedChanged += toolStripMenuItemAutostart_CheckedChanged;
 			// 
 			// webView21
 			// 
@@ -112,8 +112,8 @@ namespace Norrira.Win.Monitor
 			Name = "FormMonitor";
 			StartPosition = System.Windows.Forms.FormStartPosition.Manual;
 			Text = "Norrira";
-			FormClosing += Form1_FormClosing;
-			Resize += Form1_Resize;
+			FormClosing += FormMonitor_FormClosing;
+			Resize += FormMonitor_Resize;
 			contextMenuStrip1.ResumeLayout(false);
 			((System.ComponentModel.ISupportInitialize)webView21).EndInit();
 			ResumeLayout(false);
@@ -121,10 +121,10 @@ namespace Norrira.Win.Monitor
 
 		private System.Windows.Forms.NotifyIcon notifyIcon1;
 		private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
-		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem1;
+		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemExit;
 		private Microsoft.Web.WebView2.WinForms.WebView2 webView21;
-		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem2;
-		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem3;
+		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemLogin;
+		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemAutostart;
 		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemReConnect;
 		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemVersion;
 		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemCheckUpdates;

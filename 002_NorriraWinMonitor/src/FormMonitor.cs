@@ -1403,11 +1403,11 @@ namespace Norrira.Win.Monitor
 			ShowMe(false);
 		}
 
-		private void Form1_Resize(object? sender, EventArgs e)
+		private void FormMonitor_Resize(object? sender, EventArgs e)
 		{
 		}
 
-		private void Form1_FormClosing(object? sender, FormClosingEventArgs e)
+		private void FormMonitor_FormClosing(object? sender, FormClosingEventArgs e)
 		{
 			// Außer beim Beenden der Anwendung oder beim Herunterfahren wird das Fenster nur minimiert.
 			if (e.CloseReason != CloseReason.ApplicationExitCall &&
@@ -1420,12 +1420,12 @@ namespace Norrira.Win.Monitor
 			}
 		}
 
-		private void toolStripMenuItem1_Click(object? sender, EventArgs e)
+		private void toolStripMenuItemExit_Click(object? sender, EventArgs e)
 		{
 			Application.Exit();
 		}
 
-		private void toolStripMenuItem2_Click(object? sender, EventArgs e)
+		private void toolStripMenuItemLogin_Click(object? sender, EventArgs e)
 		{
 			ShowLogin();
 		}
@@ -1441,9 +1441,9 @@ namespace Norrira.Win.Monitor
         {
             await CheckForUpdatesAsync(showUpToDateMessage: true);
         }
-        private void toolStripMenuItem3_CheckedChanged(object? sender, EventArgs e)
+        private void toolStripMenuItemAutostart_CheckedChanged(object? sender, EventArgs e)
 		{
-			SetAutostart(toolStripMenuItem3.Checked);
+			SetAutostart(toolStripMenuItemAutostart.Checked);
 		}
 
 		private string GetExePath()
@@ -1517,9 +1517,9 @@ namespace Norrira.Win.Monitor
 				object? currentValue = key.GetValue(AutostartRegistryValueName);
 				if (currentValue == null)
 				{
-					if (toolStripMenuItem3.Checked)
+					if (toolStripMenuItemAutostart.Checked)
 					{
-						toolStripMenuItem3.Checked = false;
+						toolStripMenuItemAutostart.Checked = false;
 					}
 					return;
 				}
@@ -1528,9 +1528,9 @@ namespace Norrira.Win.Monitor
 				// Changing Checked raises CheckedChanged, which calls SetAutostart. A matching
 				// entry is therefore rewritten unchanged, and an entry pointing to a different
 				// path is deleted.
-				if (toolStripMenuItem3.Checked != isCurrentValue)
+				if (toolStripMenuItemAutostart.Checked != isCurrentValue)
 				{
-					toolStripMenuItem3.Checked = isCurrentValue;
+					toolStripMenuItemAutostart.Checked = isCurrentValue;
 				}
 			}
 			catch
