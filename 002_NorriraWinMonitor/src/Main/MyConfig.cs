@@ -87,9 +87,9 @@ namespace Norrira.Win.Monitor.Main
             ApplyInstallerDefaultsIfNeeded();
             LogUserSectionDiagnostics();
 
-            // Set by every step below that writes a value, not only the password step, so one
-            // SaveIni at the end persists them all.
-            var pwdCrypt = false;
+            // Set by every step below that writes a value, so one SaveIni at the end persists
+            // them all.
+            var configChanged = false;
             // Rewrites an older address and saves it; for example, a path ending in
             // /norriraqueue/queue becomes /norriraqueue/queue-lite/.
             var normalizedWebSiteUrl = NormalizeQueueLiteUrl(WebSiteUrl);
@@ -97,7 +97,7 @@ namespace Norrira.Win.Monitor.Main
             {
                 WebSiteUrl = normalizedWebSiteUrl;
                 _config.IniWrite("Config", "WebSiteUrl", WebSiteUrl);
-                pwdCrypt = true;
+                configChanged = true;
             }
 
             // The slash goes at the end of the path, before a query the normalisation kept.
@@ -105,7 +105,7 @@ namespace Norrira.Win.Monitor.Main
             {
                 WebSiteUrl = WebSiteUrl.Insert(WebSiteUrl.Split('?')[0].Length, "/");
                 _config.IniWrite("Config", "WebSiteUrl", WebSiteUrl);
-                pwdCrypt = true;
+                configChanged = true;
             }
 
             // Ältere Tests haben norriraweb gespeichert. Der WebSocket-Endpunkt liegt aber am Root-Proxy /ws.
@@ -113,7 +113,7 @@ namespace Norrira.Win.Monitor.Main
             {
                 WebSocketUrl = "wss://norrira.example/ws/monitor";
                 _config.IniWrite(UserSection, "WebSocketUrl", WebSocketUrl);
-                pwdCrypt = true;
+                configChanged = true;
             }
             // An empty secret is replaced by a fixed default and saved to the user's section, so
             // later reads find a value.
@@ -121,7 +121,7 @@ namespace Norrira.Win.Monitor.Main
             {
                 WebSocketSecret = "YOUR_WEBSOCKET_SECRET";
                 _config.IniWrite(UserSection, "WebSocketSecret", WebSocketSecret);
-                pwdCrypt = true;
+                configChanged = true;
             }
 
 
@@ -132,12 +132,12 @@ namespace Norrira.Win.Monitor.Main
                 if (!_manager.EncodeDecode.IsCryptValue(_config.IniRead(UserSection, "Password", "")))
                 {
                     _config.IniWrite(UserSection, "Password", _manager.EncodeDecode.GetEncryptValue(Password));
-                    pwdCrypt = true;
+                    configChanged = true;
                 }
             }
 
 
-            if (pwdCrypt)
+            if (configChanged)
                 _config.SaveIni();
         }
 
