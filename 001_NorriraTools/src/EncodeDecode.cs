@@ -30,7 +30,7 @@ namespace Norrira.Tools
             ;
             // The IV comes from the module name, so renaming the assembly changes it and stored
             // values no longer decrypt; the name must be at least 16 characters.
-            _iv = Reverse(Assembly.GetExecutingAssembly().ManifestModule.Name.ToString().ToLower().Replace("a", "1").Replace("e", "6").Replace("i", "9").Replace("o", "3").Replace("u", "7")).Substring(0, 16);
+            _iv = Reverse(Assembly.GetExecutingAssembly().ManifestModule.Name.ToLower().Replace("a", "1").Replace("e", "6").Replace("i", "9").Replace("o", "3").Replace("u", "7")).Substring(0, 16);
             // Only the last 16 characters of the key, reversed, are used; 16 UTF-8 bytes select
             // AES-128, and non-ASCII characters change the byte count and make the key setter
             // throw.

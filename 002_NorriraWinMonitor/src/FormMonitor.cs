@@ -504,7 +504,7 @@ namespace Norrira.Win.Monitor
 
         private WebView2 CreateWebViewControl()
         {
-            var created = new WebView2
+            return new WebView2
             {
                 AllowExternalDrop = true,
                 DefaultBackgroundColor = System.Drawing.Color.FromArgb(244, 247, 251),
@@ -515,8 +515,6 @@ namespace Norrira.Win.Monitor
                 TabIndex = 1,
                 ZoomFactor = 1D
             };
-
-            return created;
         }
 
         /// <summary>
@@ -938,7 +936,6 @@ namespace Norrira.Win.Monitor
             {
                 _manager!.LogManager.WriteInfo("WebView2 NavigationStarting: " + RedactSensitiveUrl(e.Uri));
                 bool isLoginUrl = IsNorriraWebLoginUrl(e.Uri);
-                bool isMonitorShellUrl = IsNorriraWebMonitorShellUrl(e.Uri);
                 if (!ShouldRedirectWebViewToQueue(e.Uri))
                 {
                     return;

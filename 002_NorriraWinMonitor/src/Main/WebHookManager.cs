@@ -63,8 +63,7 @@ namespace Norrira.Win.Monitor.Main
                             Console.WriteLine("Nachricht vom Server erhalten: " + message);
 
                             var response = context.Response;
-                            var responseString = "OK";
-                            var buffer = Encoding.UTF8.GetBytes(responseString);
+                            var buffer = Encoding.UTF8.GetBytes("OK");
                             response.OutputStream.Write(buffer, 0, buffer.Length);
                             response.Close();
                         }

@@ -82,7 +82,7 @@ public class WebSocketManager
                 // Proxys wie ngrok können offene, scheinbar untätige WebSockets abbrechen.
                 // Der Client hält deshalb zusätzlich von selbst einen Heartbeat.
                 _socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);
-                var uri = new Uri(_url!);
+                var uri = new Uri(_url);
                 // The logged address hides the secret and every other query value except clientId
                 // and user.
                 _manager.LogManager.WriteInfo("Verbinde WebSocket " + RedactSensitiveUri(uri) + " …");
@@ -168,7 +168,7 @@ public class WebSocketManager
         try
         {
             var b = new UriBuilder(baseUrl);
-            var query = new System.Text.StringBuilder(b.Query);
+            var query = new StringBuilder(b.Query);
             void add(string key, string value)
             {
                 if (query.Length > 0) query.Append("&");
