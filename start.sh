@@ -6,12 +6,12 @@ set -eu
 cd "$(dirname "$0")"
 port=${NORRIRA_PORT:-5080}
 base="http://127.0.0.1:$port"
-dotnet build 002_NorriraWinMonitor/Norrira.WinMonitor.csproj -nologo -v q
+dotnet build Norrira.Win.Monitor/Norrira.Win.Monitor.csproj -nologo -v q
 dotnet build stubs/NorriraServer/NorriraServer.csproj -nologo -v q
 
 # Points Norrira.ini at the stand-in where a value is not yet set. [User_Installer] is the
 # program's own way to hand values to a user section that is still empty.
-ini=002_NorriraWinMonitor/bin/Debug/net48/Norrira.ini
+ini=Norrira.Win.Monitor/bin/Debug/net48/Norrira.ini
 ini_default() {
   touch "$ini"
   awk -v section="[$1]" -v key="$2" -v value="$3" '
@@ -41,7 +41,7 @@ if [ -z "${NORRIRA_NO_SERVER:-}" ]; then
 fi
 
 export MONO_IOMAP=all
-exe=002_NorriraWinMonitor/bin/Debug/net48/Norrira.exe
+exe=Norrira.Win.Monitor/bin/Debug/net48/Norrira.exe
 if [ -n "${DISPLAY:-}" ]; then
   mono "$exe"
 else
